@@ -1,0 +1,8 @@
+namespace GallaTor.Data;
+
+public enum DatabasePreUpgradeResult
+{
+    PreUpgradeSuccess,
+    PreUpgradeNeedRestart,
+    PreUpgradeError
+}

@@ -1,0 +1,8 @@
+using GallaTor.Domain.Entities;
+
+namespace GallaTor.Authorization.Entities;
+
+public class UserEntityKey : IEntityKey
+{
+    public int Id { get; set; }
+}

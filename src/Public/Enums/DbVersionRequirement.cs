@@ -1,0 +1,8 @@
+namespace GallaTor.Data;
+
+public enum DbVersionRequirement
+{
+    RequireMinimumVersion,
+    RequireExactVersion,
+    RequireMaximumVersion
+}

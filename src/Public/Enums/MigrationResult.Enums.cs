@@ -1,0 +1,10 @@
+namespace GallaTor.Data;
+
+public enum MigrationResult
+{
+    MigrationSuccess,
+    AllUpToDate,
+    MigrationError,
+    MigrationImpossible,
+    MigrationNeedRestart
+}

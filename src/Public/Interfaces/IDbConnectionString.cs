@@ -1,0 +1,8 @@
+namespace GallaTor.Data;
+
+public interface IDbConnectionString
+{
+    string GetConnectionString();
+
+    string GetSecuredConnectionStringForLog();
+}

@@ -1,0 +1,9 @@
+namespace GallaTor.Data
+{
+    public abstract class DBWorkerOptions
+    {
+        protected DBWorkerOptions()
+        {
+        }
+    }
+}
