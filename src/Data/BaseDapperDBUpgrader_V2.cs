@@ -36,7 +36,7 @@ namespace GallaTor.Data
                            "Mise à jour à effectuer une fois les prérequis atteints.";
                 }
 
-                if (CurrentDatabaseVersion is VersionDb.None)
+                if (CurrentDatabaseVersion == VersionDb.None)
                 {
                     return "Impossible de déterminer la version actuelle.";
                 }
@@ -553,7 +553,7 @@ namespace GallaTor.Data
             updater.NotifyMainMigrationEnded();
 
             return result ?
-                   DatabaseUpgradeResult.FullUpgradeSuccess :
+                   DatabaseUpgradeResult.UpgradeSuccess :
                    DatabaseUpgradeResult.UpgradeError;
         }
 

@@ -1,6 +1,5 @@
 using GallaTor.Core;
 using GallaTor.Data.Common;
-using GallaTor.Domain.ValueObjects;
 using GallaTor.Extensions;
 using GallaTor.Logging;
 using GallaTor.Monitoring;
@@ -12,7 +11,6 @@ using System.Data;
 using System.Data.Common;
 using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Metrics;
-using System.ExceptionServices;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -411,7 +409,7 @@ namespace GallaTor.Data
                 LogLevel.Debug => sqlLogLevel,
                 LogLevel.Information => sqlLogLevel,
                 LogLevel.None => sqlLogLevel,
-                _ => throw new ArgumentException(CB_Data.DapperDBWorcker_SetSqlLogLevel_ArgumentException.ToFormatInvariant(sqlLogLevel))
+                _ => throw new ArgumentException(CB_Data.DapperDBWorcker_SetSqlLogLevel_ArgumentException.ToFormatInvariant(sqlLogLevel, "Trace, Debug, Information, None"))
             };
 
             _sqlLogLevel = eAcceptedLogLevel;
@@ -717,7 +715,7 @@ namespace GallaTor.Data
 
         public Guid TransactionGuid { get; private set; }
 
-        public void JoinExternalTransaction(IDapperDbTransaction dbWorker)
+        public void JoinExternalTransaction(DapperDBWorker dbWorker)
         {
             ArgumentNullException.ThrowIfNull(dbWorker);
 

@@ -9,6 +9,13 @@ namespace GallaTor.Data
         string _sqlStatement;
         string _callingMethodName;
 
+        public NotAllowedSqlOperationException(string databaseName, string sqlStatement, string callingMethodName)
+        {
+            _databaseName = databaseName;
+            _sqlStatement = sqlStatement;
+            _callingMethodName = callingMethodName;
+        }
+
         public string? DatabaseName => _databaseName;
         public string? SqlStatement => _sqlStatement;
         public string? CallingMethodName => _callingMethodName + "()";

@@ -1,0 +1,7 @@
+namespace GallaTor.Data;
+
+/// <summary>
+/// The queue of module checks of a database upgrader.
+/// </summary>
+public sealed class SqlCheckCommandsQueue : System.Collections.Generic.Queue<SqlCheckCommand> {
+}

@@ -1,0 +1,7 @@
+namespace GallaTor.Data;
+
+public enum DatabaseType
+{
+    SqlServer,
+    Sqlite
+}

@@ -1,0 +1,9 @@
+namespace GallaTor.Data;
+
+public enum SqlModuleType
+{
+    Unknown,
+    Procedure,
+    View,
+    Function
+}

@@ -1,0 +1,8 @@
+namespace GallaTor.Data;
+
+/// <summary>
+/// The settings carried by a database connection string.
+/// </summary>
+public interface IDbSettings
+{
+}
