@@ -10,7 +10,6 @@ public sealed class TickProgress
     /// <param name="onTick">L'action appelée à chaque pas.</param>
     public TickProgress(Action onTick)
     {
-        ArgumentNullException.ThrowIfNull(onTick);
         _onTick = onTick;
     }
 
