@@ -3,6 +3,8 @@ using System.Text.Json;
 using GallaTor.Data.Common;
 using GallaTor.Data.Example;
 
+using Microsoft.Data.Sqlite;
+
 namespace GallaTor.Data.Tests;
 
 public class TransactionTests
@@ -61,7 +63,7 @@ public class TransactionTests
     }
 
     [Fact]
-    public async Task ExecuteCommandsInTransaction_HandsABulkCopyCommandToTheWorker_AndRollsBackWhenItFails()
+    public async Task ExecuteCommandsInTransaction_HandsABulkCopyCommandToTheWorker_AndRollsBackWhenItFailsOrThrows()
     {
         using var env = new TestEnvironment();
         using var db = env.MainWithItems<BulkCopyWorker>();
@@ -85,11 +87,16 @@ public class TransactionTests
 
         db.Result = -1;
         Assert.False(await db.ExecuteCommandsInTransactionAsync<BaseQueryBulkCopyParams>(30, true, Queue("INSERT INTO Item (Name) VALUES ('b')", bulkCopyCommand)));
+        db.Failure = new SqliteException("copie interrompue", 1);
+        Assert.False(await db.ExecuteCommandsInTransactionAsync<BaseQueryBulkCopyParams>(30, true, Queue("INSERT INTO Item (Name) VALUES ('c')", bulkCopyCommand)));
+        Assert.False(db.IsTransactionRunning);
+        Assert.ThrowsAny<JsonException>(() => db.ExecuteCommandsInTransaction<BaseQueryBulkCopyParams>(30, true, Queue("INSERT INTO Item (Name) VALUES ('d')", DataConstants.BulkCopyKeyword + DataConstants.Separator + "{")));
+        Assert.False(db.IsTransactionRunning);
         Assert.Equal(["a"], db.Query<string>("SELECT Name FROM Item"));
     }
 
     [Fact]
-    public void JoinExternalTransaction_WritesInsideTheOwnersTransaction_UntilDetached()
+    public void JoinExternalTransaction_WritesInsideTheOwnersTransaction_UntilDetachedOrDisposed()
     {
         using var env = new TestEnvironment();
         using var owner = env.MainWithItems<SqliteDBWorker>();
@@ -117,5 +124,14 @@ public class TransactionTests
         Guid own = joiner.BeginTransaction();
         Assert.Throws<InvalidOperationException>(() => joiner.JoinExternalTransaction(owner));
         joiner.RollbackTransaction(own);
+
+        Guid ownersAfterDispose = owner.BeginTransaction();
+        using (var disposedWhileJoined = env.DbStore.NewWorker<SqliteDBWorker>(Main))
+        {
+            disposedWhileJoined.JoinExternalTransaction(owner);
+            disposedWhileJoined.Execute("INSERT INTO Item (Name) VALUES ('kept after dispose')");
+        }
+        owner.CommitTransaction(ownersAfterDispose);
+        Assert.Equal(["kept", "kept after dispose"], owner.Query<string>("SELECT Name FROM Item ORDER BY Id"));
     }
 }

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Data.Common;
 
 using GallaTor.Data.Example;
 
@@ -56,5 +57,20 @@ public class WorkerQueryTests
         Assert.Equal(["Id", "Name"], empty.Columns.Cast<DataColumn>().Select(column => column.ColumnName));
         Assert.Empty(empty.Rows);
         Assert.Equal(2, (await db.GetEmptyDataTableFromAsync("Item")).Columns.Count);
+    }
+
+    [Fact]
+    public async Task FailedCommands_AndDisposedReaders_CloseTheirConnection()
+    {
+        using var env = new TestEnvironment();
+        using var db = env.MainWithItems<ConnectionTrackingWorker>();
+
+        Assert.ThrowsAny<DbException>(() => db.Execute("INSERT INTO Missing VALUES (1)"));
+        await Assert.ThrowsAnyAsync<DbException>(() => db.QueryAsync<string>("SELECT Name FROM Missing"));
+        Assert.ThrowsAny<DbException>(() => db.ExecuteReader("SELECT Name FROM Missing"));
+        db.ExecuteReader("SELECT Name FROM Item").Dispose();
+        (await db.ExecuteReaderAsync("SELECT Name FROM Item")).Dispose();
+
+        Assert.All(db.Connections, dbCnx => Assert.Equal(ConnectionState.Closed, dbCnx.State));
     }
 }

@@ -307,9 +307,9 @@ namespace GallaTor.Data
                 return;
             }
 
-            if (IsTransactionRunning && Transaction.Connection != null)
+            if (IsTransactionRunning && !HasExternalTransactionRunning && Transaction.Connection != null)
             {
-                //Il s'agit d'un dispose alors on rollback la transaction
+                //Il s'agit d'un dispose alors on rollback la transaction (une transaction externe reste à son propriétaire)
                 IDbConnection dbCnt = Transaction.Connection;
                 Transaction.Rollback();
                 Transaction.Dispose();
@@ -922,10 +922,11 @@ namespace GallaTor.Data
 
             int commandIndex = 0;
             int totalCommands = qSqlCommands.Count;
+            Guid transGuid = Guid.Empty;
 
             try
             {
-                Guid transGuid = await BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
+                transGuid = await BeginTransactionAsync(IsolationLevel.ReadCommitted, cancellationToken);
 
                 bool RollbackTransAndBulkCopyFailed()
                 {
@@ -1041,6 +1042,14 @@ namespace GallaTor.Data
                 LogError(ex);
                 return false;
             }
+            finally
+            {
+                //La transaction ouverte ici, ni validée ni annulée suite à une erreur, est annulée
+                if (IsValidTransGuid(transGuid))
+                {
+                    RollbackTransaction(transGuid);
+                }
+            }
         }
 
         public bool ExecuteCommandsInTransaction<TBulkCopyParams>(int iTimeout, bool bCommitIfSucccess, SqlCommandsQueue qSqlCommands) where TBulkCopyParams : BaseQueryBulkCopyParams
@@ -1069,10 +1078,11 @@ namespace GallaTor.Data
 
             int commandIndex = 0;
             int totalCommands = qSqlCommands.Count;
+            Guid transGuid = Guid.Empty;
 
             try
             {
-                Guid transGuid = BeginTransaction(IsolationLevel.ReadCommitted);
+                transGuid = BeginTransaction(IsolationLevel.ReadCommitted);
 
                 bool RollbackTransAndBulkCopyFailed()
                 {
@@ -1186,6 +1196,14 @@ namespace GallaTor.Data
             {
                 LogError(ex);
                 return false;
+            }
+            finally
+            {
+                //La transaction ouverte ici, ni validée ni annulée suite à une erreur, est annulée
+                if (IsValidTransGuid(transGuid))
+                {
+                    RollbackTransaction(transGuid);
+                }
             }
         }
 
@@ -1790,13 +1808,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            int iResult = await SqlMapper.ExecuteAsync(dbCnx, effectiveCommand);
+                int iResult = await SqlMapper.ExecuteAsync(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return iResult;
+                return iResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -1833,13 +1856,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object oResult = await SqlMapper.ExecuteScalarAsync(dbCnx, effectiveCommand);
+                object oResult = await SqlMapper.ExecuteScalarAsync(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return oResult;
+                return oResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -1875,13 +1903,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T? result = await SqlMapper.ExecuteScalarAsync<T>(dbCnx, effectiveCommand);
+                T? result = await SqlMapper.ExecuteScalarAsync<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -1934,13 +1967,22 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            IDataReader dr = await SqlMapper.ExecuteReaderAsync(dbCnx, effectiveCommand, commandBehavior);
+                IDataReader dr = await SqlMapper.ExecuteReaderAsync(dbCnx, effectiveCommand, IsTransactionRunning || IsSessionRunning ? commandBehavior : commandBehavior | CommandBehavior.CloseConnection);
 
-            //Ne pas libérer la connexion à SQL Server quand le datareader est ouvert ou on obtient l'erreur suivante : Invalid attempt to call FieldCount when reader is closed.
+                //Ne pas libérer la connexion à SQL Server quand le datareader est ouvert ou on obtient l'erreur suivante : Invalid attempt to call FieldCount when reader is closed.
+                //Hors transaction et hors session, elle est fermée avec le datareader.
 
-            return dr;
+                return dr;
+            }
+            catch
+            {
+                FreeDbConnection(dbCnx);
+                throw;
+            }
         }
 
         /// <summary>
@@ -1975,13 +2017,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            IEnumerable<dynamic> dynResult = await SqlMapper.QueryAsync(dbCnx, effectiveCommand);
+                IEnumerable<dynamic> dynResult = await SqlMapper.QueryAsync(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2017,13 +2064,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            dynamic dynResult = await SqlMapper.QueryFirstAsync(dbCnx, effectiveCommand);
+                dynamic dynResult = await SqlMapper.QueryFirstAsync(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2058,13 +2110,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            dynamic dynResult = await SqlMapper.QueryFirstOrDefaultAsync(dbCnx, effectiveCommand);
+                dynamic dynResult = await SqlMapper.QueryFirstOrDefaultAsync(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2099,13 +2156,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            dynamic dynResult = await SqlMapper.QuerySingleAsync(dbCnx, effectiveCommand);
+                dynamic dynResult = await SqlMapper.QuerySingleAsync(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2141,13 +2203,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            dynamic dynResult = await SqlMapper.QuerySingleOrDefaultAsync(dbCnx, effectiveCommand);
+                dynamic dynResult = await SqlMapper.QuerySingleOrDefaultAsync(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2192,13 +2259,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            IEnumerable<T> result = await SqlMapper.QueryAsync<T>(dbCnx, effectiveCommand);
+                IEnumerable<T> result = await SqlMapper.QueryAsync<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2227,13 +2299,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T result = await SqlMapper.QueryFirstAsync<T>(dbCnx, effectiveCommand);
+                T result = await SqlMapper.QueryFirstAsync<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2260,13 +2337,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T? result = await SqlMapper.QueryFirstOrDefaultAsync<T>(dbCnx, effectiveCommand);
+                T? result = await SqlMapper.QueryFirstOrDefaultAsync<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2295,13 +2377,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T result = await SqlMapper.QuerySingleAsync<T>(dbCnx, effectiveCommand);
+                T result = await SqlMapper.QuerySingleAsync<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2330,13 +2417,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T? result = await SqlMapper.QuerySingleOrDefaultAsync<T>(dbCnx, effectiveCommand);
+                T? result = await SqlMapper.QuerySingleOrDefaultAsync<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2363,13 +2455,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            IEnumerable<object> result = await SqlMapper.QueryAsync(dbCnx, type, effectiveCommand);
+                IEnumerable<object> result = await SqlMapper.QueryAsync(dbCnx, type, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2396,13 +2493,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object result = await SqlMapper.QueryFirstAsync(dbCnx, type, effectiveCommand);
+                object result = await SqlMapper.QueryFirstAsync(dbCnx, type, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2429,13 +2531,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object? result = await SqlMapper.QueryFirstOrDefaultAsync(dbCnx, type, effectiveCommand);
+                object? result = await SqlMapper.QueryFirstOrDefaultAsync(dbCnx, type, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2462,13 +2569,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object result = await SqlMapper.QuerySingleAsync(dbCnx, type, effectiveCommand);
+                object result = await SqlMapper.QuerySingleAsync(dbCnx, type, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2495,13 +2607,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object? result = await SqlMapper.QuerySingleOrDefaultAsync(dbCnx, type, effectiveCommand);
+                object? result = await SqlMapper.QuerySingleOrDefaultAsync(dbCnx, type, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2521,15 +2638,20 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(effectiveCommand.CancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            using SqlMapper.GridReader dr = await SqlMapper.QueryMultipleAsync(dbCnx, effectiveCommand);
+                using SqlMapper.GridReader dr = await SqlMapper.QueryMultipleAsync(dbCnx, effectiveCommand);
 
-            object? result = readMultiple(dr);
+                object? result = readMultiple(dr);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2627,13 +2749,19 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(cancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            //QueryAsDataTableAsync doesn't read anyting from source table due to bad SQL WHERE clause.
-            DataTable dt = await QueryAsDataTableAsync(dbCnx, effectiveCommand);
+                //QueryAsDataTableAsync doesn't read anyting from source table due to bad SQL WHERE clause.
+                DataTable dt = await QueryAsDataTableAsync(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-            return dt;
+                return dt;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         #endregion
@@ -2656,12 +2784,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(cancellationToken);
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            DataTable dt = await QueryAsDataTableAsync(dbCnx, effectiveCommand);
+                DataTable dt = await QueryAsDataTableAsync(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-            return dt;
+                return dt;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         #endregion        
@@ -2683,13 +2817,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            int iResult = SqlMapper.Execute(dbCnx, effectiveCommand);
+                int iResult = SqlMapper.Execute(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return iResult;
+                return iResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2724,13 +2863,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object oResult = SqlMapper.ExecuteScalar(dbCnx, effectiveCommand);
+                object oResult = SqlMapper.ExecuteScalar(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return oResult;
+                return oResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2764,13 +2908,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T? result = SqlMapper.ExecuteScalar<T>(dbCnx, effectiveCommand);
+                T? result = SqlMapper.ExecuteScalar<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2818,13 +2967,22 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            IDataReader dr = SqlMapper.ExecuteReader(dbCnx, effectiveCommand, commandBehavior);
+                IDataReader dr = SqlMapper.ExecuteReader(dbCnx, effectiveCommand, IsTransactionRunning || IsSessionRunning ? commandBehavior : commandBehavior | CommandBehavior.CloseConnection);
 
-            //Ne pas libérer la connexion à SQL Server quand le datareader est ouvert ou on obtient l'erreur suivante : Invalid attempt to call FieldCount when reader is closed.
+                //Ne pas libérer la connexion à SQL Server quand le datareader est ouvert ou on obtient l'erreur suivante : Invalid attempt to call FieldCount when reader is closed.
+                //Hors transaction et hors session, elle est fermée avec le datareader.
 
-            return dr;
+                return dr;
+            }
+            catch
+            {
+                FreeDbConnection(dbCnx);
+                throw;
+            }
         }
 
         /// <summary>
@@ -2857,13 +3015,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            IEnumerable<dynamic> dynResult = SqlMapper.Query(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.Buffered, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                IEnumerable<dynamic> dynResult = SqlMapper.Query(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.Buffered, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2898,13 +3061,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            dynamic dynResult = SqlMapper.QueryFirst(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                dynamic dynResult = SqlMapper.QueryFirst(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2939,13 +3107,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            dynamic dynResult = SqlMapper.QueryFirstOrDefault(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                dynamic dynResult = SqlMapper.QueryFirstOrDefault(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -2980,13 +3153,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            dynamic dynResult = SqlMapper.QuerySingle(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                dynamic dynResult = SqlMapper.QuerySingle(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3022,13 +3200,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            dynamic dynResult = SqlMapper.QuerySingleOrDefault(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                dynamic dynResult = SqlMapper.QuerySingleOrDefault(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return dynResult;
+                return dynResult;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3071,13 +3254,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            IEnumerable<T> result = SqlMapper.Query<T>(dbCnx, effectiveCommand);
+                IEnumerable<T> result = SqlMapper.Query<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3104,13 +3292,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T result = SqlMapper.QueryFirst<T>(dbCnx, effectiveCommand);
+                T result = SqlMapper.QueryFirst<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3135,13 +3328,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T? result = SqlMapper.QueryFirstOrDefault<T>(dbCnx, effectiveCommand);
+                T? result = SqlMapper.QueryFirstOrDefault<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3168,13 +3366,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T result = SqlMapper.QuerySingle<T>(dbCnx, effectiveCommand);
+                T result = SqlMapper.QuerySingle<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3201,13 +3404,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            T? result = SqlMapper.QuerySingleOrDefault<T>(dbCnx, effectiveCommand);
+                T? result = SqlMapper.QuerySingleOrDefault<T>(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3232,13 +3440,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            IEnumerable<object> result = SqlMapper.Query(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.Buffered, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                IEnumerable<object> result = SqlMapper.Query(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.Buffered, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3263,13 +3476,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object result = SqlMapper.QueryFirst(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                object result = SqlMapper.QueryFirst(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3294,13 +3512,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object? result = SqlMapper.QueryFirstOrDefault(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                object? result = SqlMapper.QueryFirstOrDefault(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3325,13 +3548,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object result = SqlMapper.QuerySingle(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                object result = SqlMapper.QuerySingle(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3356,13 +3584,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            object? result = SqlMapper.QuerySingleOrDefault(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
+                object? result = SqlMapper.QuerySingleOrDefault(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3382,15 +3615,20 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            using SqlMapper.GridReader dr = SqlMapper.QueryMultiple(dbCnx, effectiveCommand);
+                using SqlMapper.GridReader dr = SqlMapper.QueryMultiple(dbCnx, effectiveCommand);
 
-            object? result = readMultiple(dr);
+                object? result = readMultiple(dr);
 
-            FreeDbConnection(dbCnx);
-
-            return result;
+                return result;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         /// <summary>
@@ -3487,13 +3725,19 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            //QueryAsDataTable doesn't read anyting from source table due to bad SQL WHERE clause.
-            DataTable dt = QueryAsDataTable(dbCnx, effectiveCommand);
+                //QueryAsDataTable doesn't read anyting from source table due to bad SQL WHERE clause.
+                DataTable dt = QueryAsDataTable(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-            return dt;
+                return dt;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         #endregion
@@ -3516,12 +3760,18 @@ namespace GallaTor.Data
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = GetDbConnectionAsync().GetAwaiter().GetResult();
 
-            LogSql(effectiveCommand);
+            try
+            {
+                LogSql(effectiveCommand);
 
-            DataTable dt = QueryAsDataTable(dbCnx, effectiveCommand);
+                DataTable dt = QueryAsDataTable(dbCnx, effectiveCommand);
 
-            FreeDbConnection(dbCnx);
-            return dt;
+                return dt;
+            }
+            finally
+            {
+                FreeDbConnection(dbCnx);
+            }
         }
 
         #endregion
