@@ -50,8 +50,7 @@ public abstract class BaseDBMigrator {
     /// <param name="cancellationToken">A token to observe for cancellation requests.</param>
     /// <returns>A <see cref="MigrationResult"/> describing the overall outcome.</returns>
     public async System.Threading.Tasks.Task<MigrationResult> MigrateAsync(System.Threading.CancellationToken cancellationToken = default) {
-        var rs = await MigrateAsync(null, cancellationToken);
-        return rs;
+        return await MigrateAsync(null, cancellationToken);
     }
 
     /// <summary>

@@ -321,9 +321,7 @@ namespace GallaTor.Data
 
         public async Task<DatabaseUpgradeResult> UpdateDatabaseAsync(CancellationToken cancellationToken = default)
         {
-            var res = await UpdateDatabaseAsync(null, cancellationToken);
-
-            return res;
+            return await UpdateDatabaseAsync(null, cancellationToken);
         }
 
         public async Task<DatabaseUpgradeResult> UpdateDatabaseAsync(TickProgress? progress, CancellationToken cancellationToken = default)
@@ -336,9 +334,7 @@ namespace GallaTor.Data
             ModuleCheckOkText = string.Empty;
             ModuleCheckErrorText = string.Empty;
 
-            var result = await MajDbAsync(progress, cancellationToken);
-
-            return result;
+            return await MajDbAsync(progress, cancellationToken);
         }
 
         protected override void Dispose(bool disposing)
@@ -392,9 +388,7 @@ namespace GallaTor.Data
                 return DatabaseUpgradeResult.UpgradeError;
             }
 
-            var result = await RunUpdateAsync(updater, progress, cancellationToken);
-
-            return result;
+            return await RunUpdateAsync(updater, progress, cancellationToken);
         }
 
         [MemberNotNull(nameof(_sqlCheckCommands))]

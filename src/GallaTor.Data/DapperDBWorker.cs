@@ -1812,9 +1812,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                int iResult = await SqlMapper.ExecuteAsync(dbCnx, effectiveCommand);
-
-                return iResult;
+                return await SqlMapper.ExecuteAsync(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -1834,9 +1832,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, transaction: Transaction, commandType: commandType, commandTimeout: DefaultTimeOut, cancellationToken: cancellationToken);
 
-            int iResult = await ExecuteAsync(command, cancellationToken);
-
-            return iResult;
+            return await ExecuteAsync(command, cancellationToken);
         }
 
         /// <summary>
@@ -1860,9 +1856,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object oResult = await SqlMapper.ExecuteScalarAsync(dbCnx, effectiveCommand);
-
-                return oResult;
+                return await SqlMapper.ExecuteScalarAsync(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -1882,9 +1876,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            object oResult = await ExecuteScalarAsync(command, cancellationToken);
-
-            return oResult;
+            return await ExecuteScalarAsync(command, cancellationToken);
         }
 
         /// <summary>
@@ -1907,9 +1899,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T? result = await SqlMapper.ExecuteScalarAsync<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return await SqlMapper.ExecuteScalarAsync<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -1928,9 +1918,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            T? result = await ExecuteScalarAsync<T>(command, cancellationToken);
-
-            return result;
+            return await ExecuteScalarAsync<T>(command, cancellationToken);
         }
 
         /// <summary>
@@ -1944,9 +1932,7 @@ namespace GallaTor.Data
         [CLSCompliant(false)]
         public async Task<IDataReader> ExecuteReaderAsync(CommandDefinition command, CancellationToken cancellationToken = default)
         {
-            IDataReader dataReader = await ExecuteReaderAsync(command, CommandBehavior.Default, cancellationToken);
-
-            return dataReader;
+            return await ExecuteReaderAsync(command, CommandBehavior.Default, cancellationToken);
         }
 
         /// <summary>
@@ -1996,9 +1982,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            IDataReader dataReader = await ExecuteReaderAsync(command, cancellationToken);
-
-            return dataReader;
+            return await ExecuteReaderAsync(command, cancellationToken);
         }
 
         /// <summary>
@@ -2021,9 +2005,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                IEnumerable<dynamic> dynResult = await SqlMapper.QueryAsync(dbCnx, effectiveCommand);
-
-                return dynResult;
+                return await SqlMapper.QueryAsync(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2042,9 +2024,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            IEnumerable<dynamic> dynResult = await QueryAsync(command, cancellationToken);
-
-            return dynResult;
+            return await QueryAsync(command, cancellationToken);
         }
 
         /// <summary>
@@ -2068,9 +2048,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                dynamic dynResult = await SqlMapper.QueryFirstAsync(dbCnx, effectiveCommand);
-
-                return dynResult;
+                return await SqlMapper.QueryFirstAsync(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2090,9 +2068,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            dynamic dynResult = await QueryFirstAsync(command, cancellationToken);
-
-            return dynResult;
+            return await QueryFirstAsync(command, cancellationToken);
         }
 
         /// <summary>
@@ -2114,9 +2090,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                dynamic dynResult = await SqlMapper.QueryFirstOrDefaultAsync(dbCnx, effectiveCommand);
-
-                return dynResult;
+                return await SqlMapper.QueryFirstOrDefaultAsync(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2134,9 +2108,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            dynamic dynResult = await QueryFirstOrDefaultAsync(command, cancellationToken);
-
-            return dynResult;
+            return await QueryFirstOrDefaultAsync(command, cancellationToken);
         }
 
         /// <summary>
@@ -2160,9 +2132,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                dynamic dynResult = await SqlMapper.QuerySingleAsync(dbCnx, effectiveCommand);
-
-                return dynResult;
+                return await SqlMapper.QuerySingleAsync(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2182,9 +2152,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            dynamic dynResult = await QuerySingleAsync(command, cancellationToken);
-
-            return dynResult;
+            return await QuerySingleAsync(command, cancellationToken);
         }
 
         /// <summary>
@@ -2207,9 +2175,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                dynamic dynResult = await SqlMapper.QuerySingleOrDefaultAsync(dbCnx, effectiveCommand);
-
-                return dynResult;
+                return await SqlMapper.QuerySingleOrDefaultAsync(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2228,9 +2194,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            dynamic dynResult = await QuerySingleOrDefaultAsync(command, cancellationToken);
-
-            return dynResult;
+            return await QuerySingleOrDefaultAsync(command, cancellationToken);
         }
 
         /// <summary>
@@ -2241,9 +2205,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            IEnumerable<T> result = await QueryAsync<T>(command, cancellationToken);
-
-            return result;
+            return await QueryAsync<T>(command, cancellationToken);
         }
 
         /// <summary>
@@ -2263,9 +2225,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                IEnumerable<T> result = await SqlMapper.QueryAsync<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QueryAsync<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2281,9 +2241,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            T result = await QueryFirstAsync<T>(command, cancellationToken);
-
-            return result;
+            return await QueryFirstAsync<T>(command, cancellationToken);
         }
 
         /// <summary>
@@ -2303,9 +2261,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T result = await SqlMapper.QueryFirstAsync<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QueryFirstAsync<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2320,9 +2276,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            T? result = await QueryFirstOrDefaultAsync<T>(command, cancellationToken);
-
-            return result;
+            return await QueryFirstOrDefaultAsync<T>(command, cancellationToken);
         }
 
         /// <summary>
@@ -2341,9 +2295,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T? result = await SqlMapper.QueryFirstOrDefaultAsync<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QueryFirstOrDefaultAsync<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2359,9 +2311,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            T result = await QuerySingleAsync<T>(command, cancellationToken);
-
-            return result;
+            return await QuerySingleAsync<T>(command, cancellationToken);
         }
 
         /// <summary>
@@ -2381,9 +2331,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T result = await SqlMapper.QuerySingleAsync<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QuerySingleAsync<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2399,9 +2347,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            T? result = await QuerySingleOrDefaultAsync<T>(command, cancellationToken);
-
-            return result;
+            return await QuerySingleOrDefaultAsync<T>(command, cancellationToken);
         }
 
         /// <summary>
@@ -2421,9 +2367,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T? result = await SqlMapper.QuerySingleOrDefaultAsync<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QuerySingleOrDefaultAsync<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2438,9 +2382,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            IEnumerable<object> result = await QueryAsync(type, command, cancellationToken);
-
-            return result;
+            return await QueryAsync(type, command, cancellationToken);
         }
 
         /// <summary>
@@ -2459,9 +2401,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                IEnumerable<object> result = await SqlMapper.QueryAsync(dbCnx, type, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QueryAsync(dbCnx, type, effectiveCommand);
             }
             finally
             {
@@ -2476,9 +2416,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            object result = await QueryFirstAsync(type, command, cancellationToken);
-
-            return result;
+            return await QueryFirstAsync(type, command, cancellationToken);
         }
 
         /// <summary>
@@ -2497,9 +2435,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object result = await SqlMapper.QueryFirstAsync(dbCnx, type, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QueryFirstAsync(dbCnx, type, effectiveCommand);
             }
             finally
             {
@@ -2514,9 +2450,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            object? result = await QueryFirstOrDefaultAsync(type, command, cancellationToken);
-
-            return result;
+            return await QueryFirstOrDefaultAsync(type, command, cancellationToken);
         }
 
         /// <summary>
@@ -2535,9 +2469,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object? result = await SqlMapper.QueryFirstOrDefaultAsync(dbCnx, type, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QueryFirstOrDefaultAsync(dbCnx, type, effectiveCommand);
             }
             finally
             {
@@ -2552,9 +2484,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            object result = await QuerySingleAsync(type, command, cancellationToken);
-
-            return result;
+            return await QuerySingleAsync(type, command, cancellationToken);
         }
 
         /// <summary>
@@ -2573,9 +2503,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object result = await SqlMapper.QuerySingleAsync(dbCnx, type, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QuerySingleAsync(dbCnx, type, effectiveCommand);
             }
             finally
             {
@@ -2590,9 +2518,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            object? result = await QuerySingleOrDefaultAsync(type, command, cancellationToken);
-
-            return result;
+            return await QuerySingleOrDefaultAsync(type, command, cancellationToken);
         }
 
         /// <summary>
@@ -2611,9 +2537,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object? result = await SqlMapper.QuerySingleOrDefaultAsync(dbCnx, type, effectiveCommand);
-
-                return result;
+                return await SqlMapper.QuerySingleOrDefaultAsync(dbCnx, type, effectiveCommand);
             }
             finally
             {
@@ -2644,9 +2568,7 @@ namespace GallaTor.Data
 
                 using SqlMapper.GridReader dr = await SqlMapper.QueryMultipleAsync(dbCnx, effectiveCommand);
 
-                object? result = readMultiple(dr);
-
-                return result;
+                return readMultiple(dr);
             }
             finally
             {
@@ -2665,9 +2587,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
 
-            object? dynResult = await QueryMultipleAsync(readMultiple, command, cancellationToken);
-
-            return dynResult;
+            return await QueryMultipleAsync(readMultiple, command, cancellationToken);
         }
 
         /// <summary>
@@ -2754,9 +2674,7 @@ namespace GallaTor.Data
                 LogSql(effectiveCommand);
 
                 //QueryAsDataTableAsync doesn't read anyting from source table due to bad SQL WHERE clause.
-                DataTable dt = await QueryAsDataTableAsync(dbCnx, effectiveCommand);
-
-                return dt;
+                return await QueryAsDataTableAsync(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2788,9 +2706,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                DataTable dt = await QueryAsDataTableAsync(dbCnx, effectiveCommand);
-
-                return dt;
+                return await QueryAsDataTableAsync(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2821,9 +2737,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                int iResult = SqlMapper.Execute(dbCnx, effectiveCommand);
-
-                return iResult;
+                return SqlMapper.Execute(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2842,9 +2756,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            int iResult = Execute(command);
-
-            return iResult;
+            return Execute(command);
         }
 
         /// <summary>
@@ -2867,9 +2779,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object oResult = SqlMapper.ExecuteScalar(dbCnx, effectiveCommand);
-
-                return oResult;
+                return SqlMapper.ExecuteScalar(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2888,9 +2798,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            object oResult = ExecuteScalar(command);
-
-            return oResult;
+            return ExecuteScalar(command);
         }
 
         /// <summary>
@@ -2912,9 +2820,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T? result = SqlMapper.ExecuteScalar<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return SqlMapper.ExecuteScalar<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -2932,9 +2838,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            T? result = ExecuteScalar<T>(command);
-
-            return result;
+            return ExecuteScalar<T>(command);
         }
 
         /// <summary>
@@ -2995,9 +2899,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            IDataReader dataReader = ExecuteReader(command);
-
-            return dataReader;
+            return ExecuteReader(command);
         }
 
         /// <summary>
@@ -3019,9 +2921,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                IEnumerable<dynamic> dynResult = SqlMapper.Query(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.Buffered, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return dynResult;
+                return SqlMapper.Query(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.Buffered, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3039,9 +2939,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            IEnumerable<dynamic> dynResult = Query(command);
-
-            return dynResult;
+            return Query(command);
         }
 
         /// <summary>
@@ -3065,9 +2963,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                dynamic dynResult = SqlMapper.QueryFirst(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return dynResult;
+                return SqlMapper.QueryFirst(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3087,9 +2983,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            dynamic dynResult = QueryFirst(command);
-
-            return dynResult;
+            return QueryFirst(command);
         }
 
         /// <summary>
@@ -3111,9 +3005,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                dynamic dynResult = SqlMapper.QueryFirstOrDefault(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return dynResult;
+                return SqlMapper.QueryFirstOrDefault(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3131,9 +3023,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            dynamic dynResult = QueryFirstOrDefault(command);
-
-            return dynResult;
+            return QueryFirstOrDefault(command);
         }
 
         /// <summary>
@@ -3157,9 +3047,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                dynamic dynResult = SqlMapper.QuerySingle(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return dynResult;
+                return SqlMapper.QuerySingle(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3179,9 +3067,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            dynamic dynResult = QuerySingle(command);
-
-            return dynResult;
+            return QuerySingle(command);
         }
 
         /// <summary>
@@ -3204,9 +3090,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                dynamic dynResult = SqlMapper.QuerySingleOrDefault(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return dynResult;
+                return SqlMapper.QuerySingleOrDefault(dbCnx, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3225,9 +3109,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            dynamic dynResult = QuerySingleOrDefault(command);
-
-            return dynResult;
+            return QuerySingleOrDefault(command);
         }
 
         /// <summary>
@@ -3258,9 +3140,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                IEnumerable<T> result = SqlMapper.Query<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return SqlMapper.Query<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -3296,9 +3176,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T result = SqlMapper.QueryFirst<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return SqlMapper.QueryFirst<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -3332,9 +3210,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T? result = SqlMapper.QueryFirstOrDefault<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return SqlMapper.QueryFirstOrDefault<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -3370,9 +3246,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T result = SqlMapper.QuerySingle<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return SqlMapper.QuerySingle<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -3408,9 +3282,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                T? result = SqlMapper.QuerySingleOrDefault<T>(dbCnx, effectiveCommand);
-
-                return result;
+                return SqlMapper.QuerySingleOrDefault<T>(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -3444,9 +3316,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                IEnumerable<object> result = SqlMapper.Query(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.Buffered, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return result;
+                return SqlMapper.Query(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.Buffered, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3480,9 +3350,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object result = SqlMapper.QueryFirst(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return result;
+                return SqlMapper.QueryFirst(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3516,9 +3384,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object? result = SqlMapper.QueryFirstOrDefault(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return result;
+                return SqlMapper.QueryFirstOrDefault(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3552,9 +3418,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object result = SqlMapper.QuerySingle(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return result;
+                return SqlMapper.QuerySingle(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3588,9 +3452,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                object? result = SqlMapper.QuerySingleOrDefault(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
-
-                return result;
+                return SqlMapper.QuerySingleOrDefault(dbCnx, type, effectiveCommand.CommandText, effectiveCommand.Parameters, effectiveCommand.Transaction, effectiveCommand.CommandTimeout, effectiveCommand.CommandType);
             }
             finally
             {
@@ -3621,9 +3483,7 @@ namespace GallaTor.Data
 
                 using SqlMapper.GridReader dr = SqlMapper.QueryMultiple(dbCnx, effectiveCommand);
 
-                object? result = readMultiple(dr);
-
-                return result;
+                return readMultiple(dr);
             }
             finally
             {
@@ -3642,9 +3502,7 @@ namespace GallaTor.Data
         {
             CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
 
-            object? dynResult = QueryMultiple(readMultiple, command);
-
-            return dynResult;
+            return QueryMultiple(readMultiple, command);
         }
 
         /// <summary>
@@ -3730,9 +3588,7 @@ namespace GallaTor.Data
                 LogSql(effectiveCommand);
 
                 //QueryAsDataTable doesn't read anyting from source table due to bad SQL WHERE clause.
-                DataTable dt = QueryAsDataTable(dbCnx, effectiveCommand);
-
-                return dt;
+                return QueryAsDataTable(dbCnx, effectiveCommand);
             }
             finally
             {
@@ -3764,9 +3620,7 @@ namespace GallaTor.Data
             {
                 LogSql(effectiveCommand);
 
-                DataTable dt = QueryAsDataTable(dbCnx, effectiveCommand);
-
-                return dt;
+                return QueryAsDataTable(dbCnx, effectiveCommand);
             }
             finally
             {
