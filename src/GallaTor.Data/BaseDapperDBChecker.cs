@@ -166,10 +166,10 @@ public abstract class BaseDapperDBChecker<TWorker> : DisposableObject, IDapperDB
     private bool InternalCheckDatabaseServer(string dbServerName, int dbServerPort)
     {
         if (string.IsNullOrEmpty(dbServerName)) return true;
-        var succeed = dbServerPort == 0 ? dbServerName : $"{dbServerName}:{dbServerPort}";
-        if (!Reseau.PingTest(succeed))
+        var dbServer = dbServerPort == 0 ? dbServerName : $"{dbServerName}:{dbServerPort}";
+        if (!Reseau.PingTest(dbServer))
         {
-            Logger.LogError("Le serveur de base de données <{DbServer}> ne répond pas.", succeed);
+            Logger.LogError("Le serveur de base de données <{DbServer}> ne répond pas.", dbServer);
             return false;
         }
         return true;

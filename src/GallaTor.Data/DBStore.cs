@@ -163,23 +163,23 @@ namespace GallaTor.Data
                 }
             }
 
-            DapperDBWorker instance2 = (DapperDBWorker)(instance ?? throw new InvalidOperationException(CB_Data.DBStore_NewWorker_Failed_Initialization.ToFormatInvariant(dbUid.ToLitteralString())));
-            instance2.CanUpdateDatabase = canUpdateDatabase;
-            instance2.DbUid = dbUid;
+            DapperDBWorker dbWorker = (DapperDBWorker)(instance ?? throw new InvalidOperationException(CB_Data.DBStore_NewWorker_Failed_Initialization.ToFormatInvariant(dbUid.ToLitteralString())));
+            dbWorker.CanUpdateDatabase = canUpdateDatabase;
+            dbWorker.DbUid = dbUid;
 
             if (_logger.IsEnabled(LogLevel.Trace)) _logger.LogTrace("DBStore - New DBWorker for '{Id}' instanciated [CanUpdateDatabase = {CanUpdateDatabase}].", dbUid.Id, canUpdateDatabase);
 
-            instance2.IsAvailable = _availableDatabases.Contains(dbUid);
+            dbWorker.IsAvailable = _availableDatabases.Contains(dbUid);
 
-            if (instance2.IsAvailable)
+            if (dbWorker.IsAvailable)
             {
                 if (_logger.IsEnabled(LogLevel.Trace)) _logger.LogTrace("DBStore - DBWorker for '{Id}' already marked as initialized.", dbUid.Id);
-                return instance2;
+                return dbWorker;
             }
 
             if (_logger.IsEnabled(LogLevel.Trace)) _logger.LogTrace("DBStore - DBWorker for '{Id}' begin initialization.", dbUid.Id);
 
-            bool dbIsAvailable = instance2.CheckConnectionAsync().GetAwaiter().GetResult();
+            bool dbIsAvailable = dbWorker.CheckConnectionAsync().GetAwaiter().GetResult();
             if (dbIsAvailable)
             {
                 if (_logger.IsEnabled(LogLevel.Trace)) _logger.LogTrace("DBStore - Mark DBWorker for '{Id}' as initialized for DBStore.", dbUid.Id);
@@ -188,7 +188,7 @@ namespace GallaTor.Data
 
             if (_logger.IsEnabled(LogLevel.Trace)) _logger.LogTrace("DBStore - DBWorker for '{Id}' initialization completed.", dbUid.Id);
 
-            return instance2;
+            return dbWorker;
         }
 
         private void StoreDbSettings(DBId dbId, IDbSettings dbSettings)

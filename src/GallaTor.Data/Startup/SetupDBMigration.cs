@@ -13,7 +13,7 @@ namespace GallaTor.Data.Startup
         {
             if (assemblyNameFilters.Length == 0)
             {
-                assemblyNameFilters = [.. assemblyNameFilters, "*.*"];
+                assemblyNameFilters = ["*.*"];
             }
 
             ILogger logger = loggerFactory.CreateLogger(nameof(RegisterDBMigration));
@@ -39,7 +39,7 @@ namespace GallaTor.Data.Startup
             int registered = 0;
             foreach (Assembly assembly in sameAssemblies)
             {
-                int @byAssembly = 0;
+                int byAssembly = 0;
                 string assemblyname = assembly.GetCompactName(true);
 
                 if (logger.IsEnabled(LogLevel.Debug))
