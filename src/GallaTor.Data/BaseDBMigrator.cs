@@ -1,4 +1,4 @@
-using GallaTor;
+using GallaTor.Monitoring;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -11,8 +11,8 @@ namespace GallaTor.Data;
 /// <remarks>Derived classes provide the list of known databases and the queue of upgraders to run.</remarks>
 public abstract class BaseDBMigrator {
     #region private fields
-    private readonly System.IServiceProvider _serviceProvider;
-    private Microsoft.Extensions.Logging.ILogger? _logger;
+    private readonly IServiceProvider _serviceProvider;
+    private ILogger? _logger;
     private IDbStore? _dbStore;
     #endregion
 
@@ -22,8 +22,8 @@ public abstract class BaseDBMigrator {
     /// </summary>
     /// <param name="serviceProvider">The service provider used to resolve dependencies required by the migrator. Cannot be null.</param>
     /// <exception cref="System.ArgumentNullException">Thrown when serviceProvider is null.</exception>
-    protected BaseDBMigrator(System.IServiceProvider serviceProvider) {
-        System.ArgumentNullException.ThrowIfNull(serviceProvider);
+    protected BaseDBMigrator(IServiceProvider serviceProvider) {
+        ArgumentNullException.ThrowIfNull(serviceProvider);
         _serviceProvider = serviceProvider;
     }
     #endregion
@@ -32,10 +32,10 @@ public abstract class BaseDBMigrator {
 
     private IDbStore DBStore => _dbStore ??= _serviceProvider.GetRequiredService<IDbStore>();
 
-    private Microsoft.Extensions.Logging.ILogger Logger {
+    private ILogger Logger {
         get {
             if (_logger == null) {
-                var loggerFactory = _serviceProvider.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>();
+                var loggerFactory = _serviceProvider.GetRequiredService<ILoggerFactory>();
                 _logger = loggerFactory.CreateLogger(GetType().Name);
             }
             return _logger;
@@ -49,7 +49,7 @@ public abstract class BaseDBMigrator {
     /// </summary>
     /// <param name="cancellationToken">A token to observe for cancellation requests.</param>
     /// <returns>A <see cref="MigrationResult"/> describing the overall outcome.</returns>
-    public async System.Threading.Tasks.Task<MigrationResult> MigrateAsync(System.Threading.CancellationToken cancellationToken = default) {
+    public async Task<MigrationResult> MigrateAsync(CancellationToken cancellationToken = default) {
         return await MigrateAsync(null, cancellationToken);
     }
 
@@ -59,12 +59,12 @@ public abstract class BaseDBMigrator {
     /// <param name="progress">An optional <see cref="GallaTor.Monitoring.TickProgress"/> to receive progress signals.</param>
     /// <param name="cancellationToken">A token to observe for cancellation requests.</param>
     /// <returns>A <see cref="MigrationResult"/> describing the overall outcome.</returns>
-    public async System.Threading.Tasks.Task<MigrationResult> MigrateAsync(GallaTor.Monitoring.TickProgress? progress, System.Threading.CancellationToken cancellationToken = default) {
+    public async Task<MigrationResult> MigrateAsync(TickProgress? progress, CancellationToken cancellationToken = default) {
         Logger.LogInformation("Initialisation de la migration des bases de données.");
 
         var dic = BuildDBVersionDictionary();
         var dbQueue = FillDBQueue(dic, _serviceProvider);
-        if (Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+        if (Logger.IsEnabled(LogLevel.Information)) {
             Logger.LogInformation("Migration initialisée avec {Count} bases de données.", dbQueue.Count);
         }
         int nbLoopSameLastCount = 0;
@@ -88,14 +88,14 @@ public abstract class BaseDBMigrator {
             lastCount = dbQueue.Count;
 
             var next = dbQueue.Dequeue();
-            if (Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+            if (Logger.IsEnabled(LogLevel.Information)) {
                 Logger.LogInformation("Evaluation de la migration pour la base de données {Id}", next.DatabaseUniqueID.Id);
             }
             dic = BuildDBVersionDictionary();
             next.UpdateDictionary(dic);
             if (next.NeedUpdate) {
                 if (next.CanRunUpdate) {
-                    if (Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+                    if (Logger.IsEnabled(LogLevel.Information)) {
                         Logger.LogInformation("Base de données {Id} : La migration va démarrer.", next.DatabaseUniqueID.Id);
                     }
                     var upgradeResult = await next.UpdateDatabaseAsync(progress, cancellationToken);
@@ -112,7 +112,7 @@ public abstract class BaseDBMigrator {
                     else if (upgradeResult == DatabaseUpgradeResult.UpgradePartialSuccess) {
                         // Partial success: the migration is not complete yet.
                         // The caller should relaunch MigrateAsync.
-                        if (Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+                        if (Logger.IsEnabled(LogLevel.Information)) {
                             Logger.LogInformation("Base de données {Id} : La migration s'est partiellement terminée et doit être relancée.", next.DatabaseUniqueID.Id);
                         }
                         return MigrationResult.MigrationNeedRestart;
@@ -130,19 +130,19 @@ public abstract class BaseDBMigrator {
                 }
             }
             else {
-                if (Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+                if (Logger.IsEnabled(LogLevel.Information)) {
                     Logger.LogInformation("Base de données {Id} : A jour (version = {LibelleCurrentDatabaseVersion}).", next.DatabaseUniqueID.Id, next.LibelleCurrentDatabaseVersion);
                 }
             }
         }
 
         if (nbMigratedDb == 0) {
-            if (Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+            if (Logger.IsEnabled(LogLevel.Information)) {
                 Logger.LogInformation("Traitement terminé sans qu'aucune migration n'ait été nécessaire.");
             }
             return MigrationResult.AllUpToDate;
         }
-        if (Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+        if (Logger.IsEnabled(LogLevel.Information)) {
             Logger.LogInformation("Migration des bases de données terminée avec succès. {NbMigratedDb} ont été effectuées lors de ce traitement.", nbMigratedDb);
         }
         return MigrationResult.MigrationSuccess;
@@ -157,7 +157,7 @@ public abstract class BaseDBMigrator {
     /// <param name="dic">The version dictionary of all known databases.</param>
     /// <param name="serviceProvider">The service provider used to resolve dependencies required by the upgraders.</param>
     /// <returns>A queue of <see cref="IDapperDBUpgrader"/> to run.</returns>
-    protected abstract System.Collections.Generic.Queue<IDapperDBUpgrader> FillDBQueue(VersionDbDictionary dic, System.IServiceProvider serviceProvider);
+    protected abstract Queue<IDapperDBUpgrader> FillDBQueue(VersionDbDictionary dic, IServiceProvider serviceProvider);
 
     /// <summary>
     /// Builds the database version dictionary for the application.

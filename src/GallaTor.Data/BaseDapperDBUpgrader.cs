@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
 using GallaTor.Core;
-using GallaTor.Domain;
 using GallaTor.Extensions;
 using GallaTor.Monitoring;
 using Microsoft.Extensions.DependencyInjection;
@@ -297,7 +296,7 @@ namespace GallaTor.Data
             }
         }
 
-        public abstract System.Reflection.Assembly DefineRunningAssembly();
+        public abstract Assembly DefineRunningAssembly();
 
         public bool CheckModules()
         {

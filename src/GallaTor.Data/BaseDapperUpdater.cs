@@ -1,22 +1,26 @@
-using GallaTor;
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
+using System.Text.Json;
+using Dapper;
+using GallaTor.Core;
 using GallaTor.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace GallaTor.Data {
-    public abstract class BaseDapperUpdater : GallaTor.Core.DisposableObject {
+    public abstract class BaseDapperUpdater : DisposableObject {
 
         private const string LOGPREFIX = "[{DatabaseName}] ";
         private const string TRANSLOGPREFIX = "[{DatabaseName} Transaction {DbTransGuid}] ";
 
-        private readonly System.IServiceProvider _serviceProvider;
+        private readonly IServiceProvider _serviceProvider;
         private readonly SqlCommandsQueue _sqlCommands;
 
         private bool _disposedValue;
         private bool _commandsPrepared;
         private bool _mainMigrationInProgress;
 
-        private Microsoft.Extensions.Logging.ILogger? _logger;
+        private ILogger? _logger;
         private IDbStore? _dbStore;
         private DapperDBWorker? _dbWorker;
 
@@ -27,21 +31,21 @@ namespace GallaTor.Data {
         /// <param name="dbUid">The unique identifier of the database to update. Cannot be null.</param>
         /// <param name="serviceProvider">The service provider used to resolve dependencies. Cannot be null.</param>
         /// <exception cref="System.InvalidOperationException">Thrown when the derived class name is not a valid migration class name.</exception>
-        protected BaseDapperUpdater(DBId dbUid, System.IServiceProvider serviceProvider) {
-            System.ArgumentNullException.ThrowIfNull(dbUid);
-            System.ArgumentNullException.ThrowIfNull(serviceProvider);
+        protected BaseDapperUpdater(DBId dbUid, IServiceProvider serviceProvider) {
+            ArgumentNullException.ThrowIfNull(dbUid);
+            ArgumentNullException.ThrowIfNull(serviceProvider);
             _serviceProvider = serviceProvider;
             _sqlCommands = new SqlCommandsQueue();
 
             var type = GetType();
             string className = type.Name ?? "UnknowClassName";
             if (!MigrationClassValidator.IsMigrationClass(type)) {
-                throw new System.InvalidOperationException(CB_Data.BaseDapperUpdater_Ctor_InvalidClassName.ToFormatInvariant(className));
+                throw new InvalidOperationException(CB_Data.BaseDapperUpdater_Ctor_InvalidClassName.ToFormatInvariant(className));
             }
 
             DatabaseUid = dbUid;
-            OldVersion = new VersionDb(int.Parse(className.AsSpan(7, 4), System.Globalization.CultureInfo.InvariantCulture));
-            NewVersion = new VersionDb(int.Parse(className.AsSpan(13, 4), System.Globalization.CultureInfo.InvariantCulture));
+            OldVersion = new VersionDb(int.Parse(className.AsSpan(7, 4), CultureInfo.InvariantCulture));
+            NewVersion = new VersionDb(int.Parse(className.AsSpan(13, 4), CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -60,7 +64,7 @@ namespace GallaTor.Data {
         /// <summary>
         /// Gets a value indicating whether one or more neighbor database requirements have been specified.
         /// </summary>
-        [System.Diagnostics.CodeAnalysis.MemberNotNullWhen(true, nameof(NeighborDbRequirements))]
+        [MemberNotNullWhen(true, nameof(NeighborDbRequirements))]
         internal bool HasNeighborDbRequirements => NeighborDbRequirements != null && NeighborDbRequirements.Count > 0;
         /// <summary>
         /// Gets a collection of requirements that must be satisfied by neighboring databases for proper operation.
@@ -69,7 +73,7 @@ namespace GallaTor.Data {
         /// <summary>
         /// Gets the service provider used to resolve dependencies required by this instance.
         /// </summary>
-        protected System.IServiceProvider ServiceProvider => _serviceProvider;
+        protected IServiceProvider ServiceProvider => _serviceProvider;
         /// <summary>
         /// Gets the DB store implementation used to retrieve services for database operations.
         /// </summary>
@@ -81,16 +85,16 @@ namespace GallaTor.Data {
         /// typically used within derived updater classes to interact with the database. The worker is lazily initialized on first
         /// access.</remarks>
         protected DapperDBWorker DB => _dbWorker ??= DBStore.NewWorker<DapperDBWorker>(DatabaseUid)
-            ?? throw new System.InvalidOperationException(CB_Data.BaseDapperUpdater_NewWorker_Failed.ToFormatInvariant(DatabaseUid.ToLitteralString()));
+            ?? throw new InvalidOperationException(CB_Data.BaseDapperUpdater_NewWorker_Failed.ToFormatInvariant(DatabaseUid.ToLitteralString()));
         /// <summary>
         /// Gets the logger instance used for recording diagnostic and operational messages.
         /// </summary>
         /// <remarks>The logger is initialized on first access and is reused for subsequent operations. The logger name is
         /// derived from the current instance's type.</remarks>
-        private Microsoft.Extensions.Logging.ILogger Logger {
+        private ILogger Logger {
             get {
                 if (_logger == null) {
-                    var loggerFactory = ServiceProvider.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>();
+                    var loggerFactory = ServiceProvider.GetRequiredService<ILoggerFactory>();
                     _logger = loggerFactory.CreateLogger(GetType().Name);
                 }
                 return _logger;
@@ -106,7 +110,7 @@ namespace GallaTor.Data {
         /// commands.</remarks>
         /// <returns>A task that represents the asynchronous operation. The task result contains the queue of prepared SQL
         /// commands.</returns>
-        internal async System.Threading.Tasks.Task<SqlCommandsQueue> PrepareSqlCommandsAsync(System.Threading.CancellationToken cancellationToken = default) {
+        internal async Task<SqlCommandsQueue> PrepareSqlCommandsAsync(CancellationToken cancellationToken = default) {
             cancellationToken.ThrowIfCancellationRequested();
 
             if (_commandsPrepared) {
@@ -137,7 +141,7 @@ namespace GallaTor.Data {
         /// </summary>
         /// <param name="cancellationToken">A token to monitor for cancellation requests. If not provided, the operation will not be cancelled.</param>
         /// <returns>A task containing the result of the pre-update operation, indicating whether it was successful or requires additional handling.</returns>
-        protected internal virtual async System.Threading.Tasks.Task<DatabasePreUpgradeResult> ExecuteCodeBeforeUpdateAsync(System.Threading.CancellationToken cancellationToken = default) {
+        protected internal virtual async Task<DatabasePreUpgradeResult> ExecuteCodeBeforeUpdateAsync(CancellationToken cancellationToken = default) {
             return DatabasePreUpgradeResult.PreUpgradeSuccess;
         }
 
@@ -179,7 +183,7 @@ namespace GallaTor.Data {
                     if (sqlcommand.HasBeginLogMessage) {
                         LogInformation(sqlcommand.BeginLogMessage);
                     }
-                    var dapperCommand = new Dapper.CommandDefinition(sqlcommand.SqlCommand, commandTimeout: 300);
+                    var dapperCommand = new CommandDefinition(sqlcommand.SqlCommand, commandTimeout: 300);
                     DB.Execute(dapperCommand);
                     if (sqlcommand.HasEndLogMessage) {
                         LogInformation(sqlcommand.EndLogMessage);
@@ -244,8 +248,7 @@ namespace GallaTor.Data {
         /// <param name="endLogMessage">A log message to record after the SQL command is successfully executed. Can be empty if no post-execution
         /// logging is required.</param>
         protected void Enqueue(string sql, string beginLogMessage, string endLogMessage) {
-            var usq = new UpdateSqlCommand(sql, beginLogMessage, endLogMessage);
-            _sqlCommands.Enqueue(usq);
+            _sqlCommands.Enqueue(new UpdateSqlCommand(sql, beginLogMessage, endLogMessage));
         }
 
         /// <summary>
@@ -269,7 +272,7 @@ namespace GallaTor.Data {
         }
         
         protected void LogTrace(string message) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Trace)) {
+            if (!Logger.IsEnabled(LogLevel.Trace)) {
                 return;
             }
 
@@ -282,7 +285,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogTrace(string message, object p1) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Trace)) {
+            if (!Logger.IsEnabled(LogLevel.Trace)) {
                 return;
             }
 
@@ -295,7 +298,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogTrace(string message, object p1, object p2) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Trace)) {
+            if (!Logger.IsEnabled(LogLevel.Trace)) {
                 return;
             }
 
@@ -308,7 +311,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogTrace(string message, object p1, object p2, object p3) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Trace)) {
+            if (!Logger.IsEnabled(LogLevel.Trace)) {
                 return;
             }
 
@@ -321,7 +324,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogDebug(string message) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Debug)) {
+            if (!Logger.IsEnabled(LogLevel.Debug)) {
                 return;
             }
 
@@ -334,7 +337,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogDebug(string message, object p1) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Debug)) {
+            if (!Logger.IsEnabled(LogLevel.Debug)) {
                 return;
             }
 
@@ -347,7 +350,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogDebug(string message, object p1, object p2) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Debug)) {
+            if (!Logger.IsEnabled(LogLevel.Debug)) {
                 return;
             }
 
@@ -360,7 +363,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogDebug(string message, object p1, object p2, object p3) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Debug)) {
+            if (!Logger.IsEnabled(LogLevel.Debug)) {
                 return;
             }
 
@@ -373,7 +376,7 @@ namespace GallaTor.Data {
         }
         
         protected void LogInformation(string message) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+            if (!Logger.IsEnabled(LogLevel.Information)) {
                 return;
             }
 
@@ -386,7 +389,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogInformation(string message, object p1) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+            if (!Logger.IsEnabled(LogLevel.Information)) {
                 return;
             }
 
@@ -399,7 +402,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogInformation(string message, object p1, object p2) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+            if (!Logger.IsEnabled(LogLevel.Information)) {
                 return;
             }
 
@@ -412,7 +415,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogInformation(string message, object p1, object p2, object p3) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information)) {
+            if (!Logger.IsEnabled(LogLevel.Information)) {
                 return;
             }
 
@@ -425,7 +428,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogWarning(string message) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Warning)) {
+            if (!Logger.IsEnabled(LogLevel.Warning)) {
                 return;
             }
 
@@ -438,7 +441,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogWarning(string message, object p1) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Warning)) {
+            if (!Logger.IsEnabled(LogLevel.Warning)) {
                 return;
             }
 
@@ -451,7 +454,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogWarning(string message, object p1, object p2) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Warning)) {
+            if (!Logger.IsEnabled(LogLevel.Warning)) {
                 return;
             }
 
@@ -464,7 +467,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogWarning(string message, object p1, object p2, object p3) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Warning)) {
+            if (!Logger.IsEnabled(LogLevel.Warning)) {
                 return;
             }
 
@@ -477,7 +480,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogError(string message) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Error)) {
+            if (!Logger.IsEnabled(LogLevel.Error)) {
                 return;
             }
 
@@ -490,7 +493,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogError(string message, object p1) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Error)) {
+            if (!Logger.IsEnabled(LogLevel.Error)) {
                 return;
             }
 
@@ -503,7 +506,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogError(string message, object p1, object p2) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Error)) {
+            if (!Logger.IsEnabled(LogLevel.Error)) {
                 return;
             }
 
@@ -516,7 +519,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogError(string message, object p1, object p2, object p3) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Error)) {
+            if (!Logger.IsEnabled(LogLevel.Error)) {
                 return;
             }
 
@@ -528,8 +531,8 @@ namespace GallaTor.Data {
             }
         }
 
-        protected void LogError(System.Exception ex) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Error)) {
+        protected void LogError(Exception ex) {
+            if (!Logger.IsEnabled(LogLevel.Error)) {
                 return;
             }
 
@@ -542,7 +545,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogCritical(string message) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Critical)) {
+            if (!Logger.IsEnabled(LogLevel.Critical)) {
                 return;
             }
 
@@ -555,7 +558,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogCritical(string message, object p1) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Critical)) {
+            if (!Logger.IsEnabled(LogLevel.Critical)) {
                 return;
             }
 
@@ -568,7 +571,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogCritical(string message, object p1, object p2) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Critical)) {
+            if (!Logger.IsEnabled(LogLevel.Critical)) {
                 return;
             }
 
@@ -581,7 +584,7 @@ namespace GallaTor.Data {
         }
 
         protected void LogCritical(string message, object p1, object p2, object p3) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Critical)) {
+            if (!Logger.IsEnabled(LogLevel.Critical)) {
                 return;
             }
 
@@ -593,8 +596,8 @@ namespace GallaTor.Data {
             }
         }
 
-        protected void LogCritical(System.Exception ex) {
-            if (!Logger.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Critical)) {
+        protected void LogCritical(Exception ex) {
+            if (!Logger.IsEnabled(LogLevel.Critical)) {
                 return;
             }
 
@@ -606,8 +609,8 @@ namespace GallaTor.Data {
             }
         }
 
-        [System.CLSCompliant(false)]
-        protected void LogSql(Dapper.CommandDefinition command) {
+        [CLSCompliant(false)]
+        protected void LogSql(CommandDefinition command) {
             if (command.Parameters == null) {
                 LogSql(command.CommandText);
             } else {
@@ -624,14 +627,14 @@ namespace GallaTor.Data {
                 LogDebug("Command : {sql}", sql.Flatten());
                 return;
             }
-            string jsonParam = System.Text.Json.JsonSerializer.Serialize(param, (System.Text.Json.JsonSerializerOptions?)null);
+            string jsonParam = JsonSerializer.Serialize(param);
             LogDebug("Command : {sql} Parameters : {jsonParam}", sql.Flatten(), jsonParam);
         }
 
         #region abstracts
 
         protected abstract void AddVersionUpdateCommands();
-        protected abstract System.Threading.Tasks.Task FillSqlCommandsAsync(System.Threading.CancellationToken cancellationToken = default);
+        protected abstract Task FillSqlCommandsAsync(CancellationToken cancellationToken = default);
         protected abstract string SqlFormat(object data);
         #endregion
     }

@@ -1,5 +1,3 @@
-using GallaTor;
-
 namespace GallaTor.Data;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using System.Data.Common;
-
 using GallaTor.Extensions;
 
 namespace GallaTor.Data

@@ -3,5 +3,5 @@ namespace GallaTor.Data;
 /// <summary>
 /// The queue of module checks of a database upgrader.
 /// </summary>
-public sealed class SqlCheckCommandsQueue : System.Collections.Generic.Queue<SqlCheckCommand> {
+public sealed class SqlCheckCommandsQueue : Queue<SqlCheckCommand> {
 }
