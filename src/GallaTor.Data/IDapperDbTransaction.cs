@@ -31,7 +31,7 @@ public interface IDapperDbTransaction
 
     #region 메서드 - BeginTransaction, CommitTransaction, RollbackTransaction
     Guid BeginTransaction();
-    Guid BeginTransaction(System.Data.IsolationLevel eLevelIsolation);
+    Guid BeginTransaction(IsolationLevel eLevelIsolation);
 
     void CommitTransaction(Guid uid);
     void RollbackTransaction(Guid uid);
