@@ -195,16 +195,16 @@ namespace GallaTor.Data
 
                 foreach (var req in updater.NeighborDbRequirements!.Values)
                 {
-                    if (sb.Length > 0)
-                    {
-                        _ = sb.Append(" | ");
-                    }
-
                     if (_dbDic.ContainsKey(req.DatabaseUniqueID))
                     {
                         var versionDb = _dbDic[req.DatabaseUniqueID];
                         if (!req.EvaluateVersion(versionDb))
                         {
+                            if (sb.Length > 0)
+                            {
+                                _ = sb.Append(" | ");
+                            }
+
                             _ = sb.Append(req.ToString());
                         }
                     }
@@ -404,6 +404,9 @@ namespace GallaTor.Data
                 {
                     Logger.LogCritical(ex, "Une exception s'est produite : {Message}", ex.Message);
                 }
+
+                // une liste incomplète ne doit pas être testée
+                _sqlCheckCommands = null;
             }
 
             _sqlCheckCommands ??= [];

@@ -971,7 +971,7 @@ namespace GallaTor.Data
                     {
                         try
                         {
-                            var commandDefinition = new CommandDefinition(sql, null, Transaction, iTimeout, null, CommandFlags.Buffered, default);
+                            var commandDefinition = new CommandDefinition(sql, null, Transaction, iTimeout, null, CommandFlags.Buffered, cancellationToken);
                             progress?.Report();
 
                             _ = await ExecuteAsync(commandDefinition, cancellationToken);
@@ -2662,7 +2662,7 @@ namespace GallaTor.Data
         /// <exception cref="InvalidOperationException">Occurs when command is invalid.</exception>
         public async Task<DataTable> GetEmptyDataTableFromAsync(string tableName, CancellationToken cancellationToken = default)
         {
-            CommandDefinition command = new CommandDefinition("SELECT * FROM " + tableName + " WHERE 0=1;", null, Transaction, DefaultTimeOut, CommandType.Text);
+            CommandDefinition command = new CommandDefinition("SELECT * FROM " + tableName + " WHERE 0=1;", null, Transaction, DefaultTimeOut, CommandType.Text, cancellationToken: cancellationToken);
             using EffectiveCommandContext commandContext = CreateEffectiveCommand(command, cancellationToken);
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(cancellationToken);
@@ -2695,7 +2695,7 @@ namespace GallaTor.Data
         /// <exception cref="InvalidOperationException">Occurs when command is invalid.</exception>
         public async Task<DataTable> GetDataTableAsync(string sql, object param = null, CommandType? commandType = null, CancellationToken cancellationToken = default)
         {
-            CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType);
+            CommandDefinition command = new CommandDefinition(sql, param, Transaction, DefaultTimeOut, commandType, cancellationToken: cancellationToken);
             using EffectiveCommandContext commandContext = CreateEffectiveCommand(command, cancellationToken);
             CommandDefinition effectiveCommand = commandContext.Command;
             IDbConnection dbCnx = await GetDbConnectionAsync(cancellationToken);

@@ -60,9 +60,9 @@ public class MigrationTests
 
         Assert.Equal(MigrationResult.MigrationImpossible, await env.MigrateAsync(C.Id, B.Id));
         Assert.Equal(new VersionDb(1), env.DbStore.DatabaseVersion(C.Id));
-        using (var upgrader = new ExampleDBUpgrader(C.Id, env.Services, new VersionDbDictionary { [B.Id] = 2 }))
+        using (var upgrader = new ExampleDBUpgrader(C.Id, env.Services, new VersionDbDictionary { [B.Id] = 2, [A.Id] = 1 }))
         {
-            Assert.Equal("B>=5", upgrader.LibelleNeighborDbRequirements);
+            Assert.Equal("B>=5 | A>=1", upgrader.LibelleNeighborDbRequirements);
             Assert.Equal("B>=5", upgrader.LibelleNotValidNeighborDbRequirements);
         }
     }
@@ -132,9 +132,12 @@ public class MigrationTests
         Assert.True(upgrader.CheckModules());
         Assert.Equal("0 procédure(s), 1 vue(s), 2 fonction(s)", upgrader.ModuleCheckOkText);
         Assert.Equal("1 procédure(s), 0 vue(s), 0 fonction(s)", upgrader.ModuleCheckErrorText);
+
+        using var failingFill = new ModuleCheckingUpgrader(env.Services, failAfterFirstCheck: true);
+        Assert.False(failingFill.CheckModules());
     }
 
-    private sealed class ModuleCheckingUpgrader(IServiceProvider serviceProvider) : ExampleDBUpgrader(Main, serviceProvider, [])
+    private sealed class ModuleCheckingUpgrader(IServiceProvider serviceProvider, bool failAfterFirstCheck = false) : ExampleDBUpgrader(Main, serviceProvider, [])
     {
         public override bool InternalSupportsModuleCheck() => true;
 
@@ -142,6 +145,10 @@ public class MigrationTests
         protected override void FillSqlCheckCommands()
         {
             SqlCheckCommands.Enqueue(new SqlCheckCommand(SqlModuleType.View, "vItem", "INSERT INTO Item (Name) VALUES ('view')"));
+            if (failAfterFirstCheck)
+            {
+                throw new InvalidOperationException("liste des contrôles illisible");
+            }
             SqlCheckCommands.Enqueue(new SqlCheckCommand(SqlModuleType.Procedure, "pItem", "UPDATE Item SET Name = Name WHERE 0 = 1"));
             SqlCheckCommands.Enqueue(new SqlCheckCommand(SqlModuleType.Function, "fItem", "INSERT INTO Item (Name) VALUES ('function')"));
             SqlCheckCommands.Enqueue(new SqlCheckCommand(SqlModuleType.Function, "fItem2", "UPDATE Item SET Name = Name"));

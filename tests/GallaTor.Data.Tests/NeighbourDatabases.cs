@@ -3,7 +3,7 @@ using GallaTor.Data.Example;
 namespace GallaTor.Data.Tests;
 
 /// <summary>
-/// Trois bases voisines : la mise à niveau de A attend B &gt;= 2 ; celle de C attend B &gt;= 5, qu'aucune classe de migration n'atteint.
+/// Trois bases voisines : la mise à niveau de A attend B &gt;= 2 ; celle de C attend B &gt;= 5, qu'aucune classe de migration n'atteint, et A &gt;= 1.
 /// </summary>
 public static class NeighbourDatabases
 {
@@ -56,6 +56,7 @@ public static class NeighbourDatabases
                 : base(Id, serviceProvider)
             {
                 AddNeighborDbRequirement(B.Id, 5);
+                AddNeighborDbRequirement(A.Id, 1);
             }
 
             protected override Task FillSqlCommandsAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;

@@ -2,6 +2,7 @@ using System.Text.Json;
 
 using GallaTor.Data.Common;
 using GallaTor.Data.Example;
+using GallaTor.Monitoring;
 
 using Microsoft.Data.Sqlite;
 
@@ -57,6 +58,8 @@ public class TransactionTests
         Assert.False(await db.ExecuteCommandsInTransactionAsync<BaseQueryBulkCopyParams>(30, true, Queue("INSERT INTO Item (Name) VALUES ('c')", "INSERT INTO Missing VALUES (1)")));
         Assert.False(await db.ExecuteCommandsInTransactionAsync<BaseQueryBulkCopyParams>(30, false, Queue("INSERT INTO Item (Name) VALUES ('d')")));
         Assert.Throws<InvalidOperationException>(() => db.ExecuteCommandsInTransaction<BaseQueryBulkCopyParams>(30, true, Queue()));
+        using var cancellation = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => db.ExecuteCommandsInTransactionAsync<BaseQueryBulkCopyParams>(30, true, Queue("INSERT INTO Item (Name) VALUES ('e')"), new TickProgress(cancellation.Cancel), cancellation.Token));
 
         Assert.False(db.IsTransactionRunning);
         Assert.Equal(["a"], db.Query<string>("SELECT Name FROM Item"));

@@ -57,6 +57,11 @@ public class WorkerQueryTests
         Assert.Equal(["Id", "Name"], empty.Columns.Cast<DataColumn>().Select(column => column.ColumnName));
         Assert.Empty(empty.Rows);
         Assert.Equal(2, (await db.GetEmptyDataTableFromAsync("Item")).Columns.Count);
+
+        // Dans une transaction, la connexion est déjà ouverte : seule la commande peut voir le jeton annulé.
+        db.BeginTransaction();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => db.GetDataTableAsync("SELECT Name FROM Item", cancellationToken: new CancellationToken(true)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => db.GetEmptyDataTableFromAsync("Item", new CancellationToken(true)));
     }
 
     [Fact]
